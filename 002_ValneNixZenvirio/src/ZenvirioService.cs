@@ -285,11 +285,11 @@ namespace ValneNixZenvirio
             (0020,000d) = "102.20180125094017378"
             (0020,000e) = "1.2.392.200094.1.102.20180125094017378"*/
 
-                                    string[] fullName = infoSection["(0010,0010)"].Trim().Split('^'); //Jane^Doe
+                                    string[] fullName = infoSection["(0010,0010)"].Trim().Trim('"').Split('^'); //Jane^Doe
                                     image.FirstName = fullName[0];
                                     if (fullName.Length > 1 && string.IsNullOrWhiteSpace(image.LastName)) image.LastName = fullName[1];
 
-                                    DateTime dob = DateTime.ParseExact(infoSection["(0010,0030)"], "yyyyMMdd", null);
+                                    DateTime dob = DateTime.ParseExact(infoSection["(0010,0030)"].Trim('"'), "yyyyMMdd", null);
                                     image.DateOfBirth = dob.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
                                 }
                                 catch (Exception ex)
