@@ -169,6 +169,25 @@ namespace TelvaVia.Tests
         }
 
         [Fact]
+        public void NewDoctorModel_TokenIsTheOneThePortalAcceptsAndOnlyEmailAndPasswordAreRequired()
+        {
+            var model = new NewDoctorModel { Email = Email, Password = Password };
+            Register();
+            _portal.SetPaid(Email);
+            HttpWebResponse response;
+            bool? isReady;
+            string redirectUrl, transactionId, pdfUrl, activateUrl;
+
+            _cloudService.UploadCase(model.Token, Image("ceph.jpg"), out response, out isReady, out redirectUrl, out transactionId, out pdfUrl, out activateUrl);
+
+            Assert.NotNull(transactionId);
+            Assert.Null(model.Error);
+            Assert.Null(model["Fname"]);
+            Assert.NotNull(new NewDoctorModel { Email = "doc@example", Password = Password }["Email"]);
+            Assert.NotNull(new NewDoctorModel { Email = Email }.Error);
+        }
+
+        [Fact]
         public void UploadCase_ReportsAMissingFile()
         {
             HttpWebResponse response;

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -81,6 +82,14 @@ namespace WelneVia
             var utf8Text = encoding.GetBytes(input);
 
             return Encoding.UTF8.GetString(utf8Text);
+        }
+
+        /// <summary>
+        /// A readable stream of the text's UTF-8 bytes, positioned at its start.
+        /// </summary>
+        public static Stream GenerateStreamFromString(string input)
+        {
+            return new MemoryStream(Encoding.UTF8.GetBytes(input ?? string.Empty));
         }
     }
 }

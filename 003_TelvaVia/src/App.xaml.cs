@@ -54,7 +54,7 @@ namespace TelvaVia
                 // a tray icon.
                 if (string.IsNullOrWhiteSpace(SettingsHelper.GetAuthToken()))
                 {
-                    var w = new WelneVia.ManageAccountWindow(_cloudService);
+                    var w = new WelneVia.RegisterWindow(_cloudService);
 
                     var x = w.ShowDialog();
 

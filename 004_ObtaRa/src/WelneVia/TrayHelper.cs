@@ -152,7 +152,7 @@ namespace WelneVia
             {
                 if (CloudService != null)
                 {
-                    ManageAccountWindow manageAccountWindow = new ManageAccountWindow(CloudService);
+                    RegisterWindow manageAccountWindow = new RegisterWindow(CloudService);
                     manageAccountWindow.ShowDialog();
                 }
             }
