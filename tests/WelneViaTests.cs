@@ -47,11 +47,14 @@ namespace TelvaVia.Tests
         [Fact]
         public void GetRunningInstance_FindsAnotherProcessOfThatNameOnly()
         {
-            using (var sleeper = Process.Start("sleep", "30"))
+            var name = "tv" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            File.Copy("/bin/sleep", Path.Combine(_folder, name));
+            Process.Start("chmod", "+x " + Path.Combine(_folder, name)).WaitForExit();
+            using (var sleeper = Process.Start(Path.Combine(_folder, name), "30"))
             {
                 try
                 {
-                    Assert.Equal(sleeper.Id, ProcessHelper.GetRunningInstance("sleep")?.Id);
+                    Assert.Equal(sleeper.Id, ProcessHelper.GetRunningInstance(name)?.Id);
                 }
                 finally
                 {
