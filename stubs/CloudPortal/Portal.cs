@@ -38,6 +38,7 @@ namespace CloudPortal
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _prefix;
+        private readonly string _prefixPath;
         private readonly List<Account> _accounts = new List<Account>();
         private readonly List<AnalysisTask> _tasks = new List<AnalysisTask>();
         private readonly JavaScriptSerializer _serializer = new JavaScriptSerializer();
@@ -46,6 +47,7 @@ namespace CloudPortal
         public Portal(string prefix)
         {
             _prefix = prefix;
+            _prefixPath = new Uri(prefix).AbsolutePath;
             _listener.Prefixes.Add(prefix);
         }
 
@@ -95,7 +97,7 @@ namespace CloudPortal
             {
                 var files = new Dictionary<string, Tuple<string, int>>();
                 var form = ReadForm(context.Request, files);
-                var path = context.Request.Url.AbsolutePath.Substring(new Uri(_prefix).AbsolutePath.Length);
+                var path = context.Request.Url.AbsolutePath.Substring(_prefixPath.Length);
                 if (path == "portal/servlet/UserAccounts")
                 {
                     UserAccounts(response, context.Request.HttpMethod == "POST" ? form : context.Request.QueryString);

@@ -27,7 +27,7 @@ namespace Dicom
                 return default(T);
             }
 
-            var values = Encoding().GetString(raw).TrimEnd(' ', '\0').Split('\\');
+            var values = TextEncoding().GetString(raw).TrimEnd(' ', '\0').Split('\\');
             if (n < 0 || n >= values.Length)
             {
                 return default(T);
@@ -44,16 +44,16 @@ namespace Dicom
 
         // The default repertoire is read as Latin-1, which keeps ASCII as it is; "ISO_IR 192" is
         // UTF-8.
-        private Encoding Encoding()
+        private Encoding TextEncoding()
         {
             byte[] raw;
             if (_values.TryGetValue(DicomTag.SpecificCharacterSet, out raw) &&
-                System.Text.Encoding.ASCII.GetString(raw).Contains("ISO_IR 192"))
+                Encoding.ASCII.GetString(raw).Contains("ISO_IR 192"))
             {
-                return System.Text.Encoding.UTF8;
+                return Encoding.UTF8;
             }
 
-            return System.Text.Encoding.GetEncoding(28591);
+            return Encoding.GetEncoding(28591);
         }
     }
 }
