@@ -36,12 +36,12 @@ namespace TelvaVia.Tests
             _portal.Dispose();
         }
 
-        private string Register()
+        private string Register(string email = Email)
         {
             int id;
             bool exists;
-            _cloudService.CreateNewDoctor("Ann", "Lee", "123", Email, Password, 0, out id, out exists);
-            return (Email + "+" + Password).CreateBase64();
+            _cloudService.CreateNewDoctor("Ann", "Lee", "123", email, Password, 0, out id, out exists);
+            return (email + "+" + Password).CreateBase64();
         }
 
         private ZenvirioImage Image(string fileName)
@@ -70,13 +70,14 @@ namespace TelvaVia.Tests
         [Fact]
         public void Login_TrueOnlyForTheRightPassword()
         {
-            Register();
+            const string email = "anna+work@clinic.test";
+            Register(email);
             bool result;
 
-            _cloudService.Login(Email, Password, out result);
+            _cloudService.Login(email, Password, out result);
             Assert.True(result);
 
-            var message = _cloudService.Login(Email, "wrong", out result);
+            var message = _cloudService.Login(email, "wrong", out result);
             Assert.False(result);
             Assert.Contains("401", message);
         }

@@ -154,7 +154,7 @@ namespace WelneVia
                 {
                     client.Encoding = Encoding.UTF8;
                     var passwordMD5 = password.CreateMD5();
-                    var getUrl = _accountsUrl + "?action=" + _loginAction + "&user=" + user + "&password=" + passwordMD5;
+                    var getUrl = _accountsUrl + "?action=" + _loginAction + "&user=" + Uri.EscapeDataString(user) + "&password=" + passwordMD5;
                     var responseString = client.DownloadString(getUrl);
 
                     message = "User successfully logged in";

@@ -71,6 +71,7 @@ namespace TelvaVia
 
                 if (res)
                 {
+                    TrayHelper.Instance.TrayIconDoubleClick += (sender, e) => new ZenvirioWindow(_zenvirioService).Show();
                     TrayHelper.Instance.ShowTrayIcon();
 
                     _zenvirioService = InitZenvirioService();

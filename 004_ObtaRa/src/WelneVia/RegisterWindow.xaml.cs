@@ -153,7 +153,7 @@ namespace WelneVia
         {
             base.OnClosing(e);
 
-            if (!_loginResult)
+            if (!_loginResult && string.IsNullOrWhiteSpace(SettingsHelper.GetAuthToken()))
             {
                 Application.Current.Shutdown();
             }

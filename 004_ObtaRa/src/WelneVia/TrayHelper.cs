@@ -20,6 +20,8 @@ namespace WelneVia
 
         public CloudService CloudService { get; set; }
 
+        public event EventHandler TrayIconDoubleClick;
+
         private static TrayHelper _instance = null;
         public static TrayHelper Instance
         {
@@ -96,6 +98,7 @@ namespace WelneVia
                                 closeItem
                             })
                     };
+                    notifyIcon.DoubleClick += NotifyIcon_DoubleClick;
                 }
                 notifyIcon.Visible = true;
             }
@@ -161,6 +164,11 @@ namespace WelneVia
                 System.Windows.Forms.MessageBox.Show(ex.ToString(), 
                     SettingsHelper.Localized("error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+        }
+
+        private void NotifyIcon_DoubleClick(object sender, EventArgs e)
+        {
+            TrayIconDoubleClick?.Invoke(this, e);
         }
 
         private void GoToAccount_Click(object sender, EventArgs e)
