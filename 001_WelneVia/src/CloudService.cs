@@ -264,7 +264,7 @@ namespace WelneVia
                     fs.Read(file_data, 0, file_data.Length);
                     fs.Close();
                 }
-                var cephDate = uploadImage.CephDateOrNow();
+                var cephDate = uploadImage.CephDate.Year > 1900 ? uploadImage.CephDate : DateTime.Now;
                 var formData = new Dictionary<string, object>
                 {
                     { "action", _uploadAction },

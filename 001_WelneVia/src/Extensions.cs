@@ -91,13 +91,5 @@ namespace WelneVia
         {
             return new MemoryStream(Encoding.UTF8.GetBytes(input ?? string.Empty));
         }
-
-        /// <summary>
-        /// The date an upload sends for the image: its CephDate when after 1900, else now.
-        /// </summary>
-        public static DateTime CephDateOrNow(this IUploadImage image)
-        {
-            return image.CephDate.Year > 1900 ? image.CephDate : DateTime.Now;
-        }
     }
 }

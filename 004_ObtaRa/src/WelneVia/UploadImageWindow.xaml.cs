@@ -30,7 +30,7 @@ namespace WelneVia
             txtName.Text = image.FullName;
             txtAge.Text = image.Age.ToString();
             txtGender.Text = image.Gender == 0 ? "Male" : "Female";
-            txtDate.Text = image.CephDateOrNow().ToShortDateString();
+            txtDate.Text = (image.CephDate.Year > 1900 ? image.CephDate : DateTime.Now).ToShortDateString();
             txtFile.Text = Path.GetFileName(image.FileName);
             txtNote.Text = SettingsHelper.NoteMessage;
         }
