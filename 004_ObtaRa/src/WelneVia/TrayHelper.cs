@@ -113,15 +113,14 @@ namespace WelneVia
         {
             try
             {
-                Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SettingsHelper.BridgeKeyPath);
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SettingsHelper.BridgeKeyPath))
                 if (key != null && CloudService != null)
                 {
                     string url = CloudService.AccountsUrl;
 
                     string userEmail = (string)key.GetValue("userEmail");
-                    string password = (string)key.GetValue("password");
 
-                    url = url + "?action=login&user=" + Uri.EscapeDataString(userEmail ?? "") + "&password=" + Uri.EscapeDataString(password ?? "");
+                    url = url + "?action=login&user=" + Uri.EscapeDataString(userEmail ?? "");
 
                     BrowserHelper.OpenUrlWithDefaultBrowser(url);
                 }
