@@ -79,6 +79,7 @@ namespace WelneVia
             };
             _timer.Tick += Timer_Tick;
             _timer.Start();
+            Closed += (sender, e) => _timer.Stop();
         }
 
         private void Timer_Tick(object sender, EventArgs e)
@@ -101,16 +102,30 @@ namespace WelneVia
 
             if (exceeded)
             {
-                HideWaiter();
+                if (this == _instance)
+                {
+                    HideWaiter();
+                }
+                else
+                {
+                    HideWaiterNew();
+                }
             }
         }
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Cancel)
+            if (e.Key == Key.Escape)
             {
                 // hide waiter
-                HideWaiter();
+                if (this == _instance)
+                {
+                    HideWaiter();
+                }
+                else
+                {
+                    HideWaiterNew();
+                }
                 e.Handled = true;
             }
         }
@@ -165,7 +180,7 @@ namespace WelneVia
 
             if (!this.IsVisible)
             {
-                UpdateToMainWindow();
+                UpdateToOwner(owner);
                 mainGrid.Children.Clear();
                 mainGrid.Children.Add(new ProgressBar
                 {
