@@ -66,7 +66,10 @@ namespace ObtaRa
                     key.SetAccessControl(security);
                 }
                 // A missing value reads as an empty string, so a freshly created key yields "".
-                authToken = (string)key.GetValue(AuthTokenKey, string.Empty);
+                using (key)
+                {
+                    authToken = (string)key.GetValue(AuthTokenKey, string.Empty);
+                }
             }
             catch (Exception e)
             {
@@ -82,10 +85,13 @@ namespace ObtaRa
         {
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(BridgeKeyPath, true);
-                key.SetValue(AuthTokenKey, token);
-                key.SetValue(UserEmailKey, email);
-                key.SetValue(PasswordKey, md5Password);
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(BridgeKeyPath, true))
+                {
+                    key.SetValue(AuthTokenKey, token);
+                    key.SetValue(UserEmailKey, email);
+                    key.SetValue(PasswordKey, Convert.ToBase64String(System.Security.Cryptography.ProtectedData.Protect(
+                        System.Text.Encoding.UTF8.GetBytes(md5Password), null, System.Security.Cryptography.DataProtectionScope.CurrentUser)));
+                }
             }
             catch (Exception e)
             {

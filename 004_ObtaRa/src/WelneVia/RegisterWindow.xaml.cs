@@ -1,4 +1,6 @@
 using System;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -61,10 +63,12 @@ namespace WelneVia
                                         progessBar.Visibility = Visibility.Collapsed;
                                         if (_loginResult)
                                         {
-                                            var key = Registry.LocalMachine.OpenSubKey(SettingsHelper.BridgeKeyPath, true);
-                                            key.SetValue("authToken", _model.Token);
-                                            key.SetValue("userEmail", _model.Email);
-                                            key.SetValue("password", WelneVia.Extensions.CreateMD5(_model.Password));
+                                            using (var key = Registry.LocalMachine.OpenSubKey(SettingsHelper.BridgeKeyPath, true))
+                                            {
+                                                key.SetValue("authToken", _model.Token);
+                                                key.SetValue("userEmail", _model.Email);
+                                                key.SetValue("password", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(WelneVia.Extensions.CreateMD5(_model.Password)), null, DataProtectionScope.CurrentUser)));
+                                            }
                                         }
 
                                         if (brilavoId>-1)
@@ -87,7 +91,8 @@ namespace WelneVia
                             }
                             catch (Exception ex)
                             {
-                                MessageBox.Show(ex.ToString(), SettingsHelper.Localized("error"), MessageBoxButton.OK, MessageBoxImage.Error);
+                                Waiter.HideWaiter();
+                                Dispatcher.BeginInvoke(new Action(() => MessageBox.Show(ex.ToString(), SettingsHelper.Localized("error"), MessageBoxButton.OK, MessageBoxImage.Error)));
                             }
                         })
                         {
