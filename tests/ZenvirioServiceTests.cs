@@ -143,6 +143,23 @@ namespace TelvaVia.Tests
         }
 
         [Fact]
+        public void ProcessImages_ABatchWhoseFirstFileCouldNotBeReadIsSentWithTheOthers()
+        {
+            var file = Path.Combine(_programFolder, "1.dcm");
+            DicomFiles.Write(file, "Doe^Jane", "19791216", "F");
+            var service = new ZenvirioService();
+            service.ZenvirioImageReceived += (sender, e) => _received.Add(e.Image);
+
+            // ProcessFiles hands on a null for each .dcm file that could not be read.
+            service.ProcessImages(new List<ZenvirioImage> { null, new ZenvirioImage { FileName = file, FirstName = "Jane" } });
+
+            var image = NextImage();
+            Assert.Equal("Jane", image.FirstName);
+            Assert.EndsWith(".zip", image.FileName);
+            Assert.False(File.Exists(file));
+        }
+
+        [Fact]
         public void Watcher_JpegWithSidecarTakesTheSidecarsPatient()
         {
             var export = StartWatching();
@@ -154,6 +171,7 @@ namespace TelvaVia.Tests
             Assert.Equal(Path.Combine(export, "XXX000001.jpg"), image.FileName);
             Assert.Equal("Jane Doe", image.FirstName);
             Assert.Equal("16.12.1979", image.DateOfBirth);
+            Assert.Equal(1, image.Gender);
             ZenvirioImage other;
             Assert.False(_received.TryTake(out other, 500), "the sidecar was raised as an image");
         }
@@ -170,6 +188,11 @@ namespace TelvaVia.Tests
             Assert.Equal("Doe", image.LastName);
             Assert.Equal("16.12.1979", image.DateOfBirth);
             Assert.Null(image.IniFile);
+
+            // The configured export name, whose sequence number gives no month.
+            File.WriteAllBytes(Path.Combine(export, "Jane Doe_19791216_CEPH_00013.jpg"), new byte[] { 0xFF, 0xD8, 0xFF });
+
+            Assert.Null(NextImage().DateOfBirth);
         }
 
         [Fact]

@@ -33,8 +33,8 @@ namespace ValneNixZenvirio
         private Timer _timer;
         private readonly int MinProcessingIntervalMs = 2000;
         /// <summary>
-        /// Static and shared by every instance; it is read and written from both watcher callbacks
-        /// and the timer thread with no lock.
+        /// Static and shared by every instance; watcher callbacks and the timer thread add to it and
+        /// take it under a lock on the list.
         /// </summary>
         public static List<string> _files = new List<string>();
         private readonly string[] JpegExts = new[] { ".jpg", ".jfif", ".jpe", ".jpeg", ".png" };
@@ -73,23 +73,29 @@ namespace ValneNixZenvirio
             {
                 DirectoryInfo commonDocs = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.None));
                 RegistryKey hklm = Registry.LocalMachine;
-                RegistryKey hkProfileList = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
-
-                foreach (var userSid in hkProfileList.GetSubKeyNames())
+                using (RegistryKey hkProfileList = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList"))
                 {
-                    var userKey = hkProfileList.OpenSubKey(userSid);
-                    var k = userKey.GetValue("ProfileImagePath");
-                    if (k != null && k.ToString() == commonDocs.Parent.FullName)
+                    foreach (var userSid in hkProfileList.GetSubKeyNames())
                     {
-                        var userId = userKey.Name.Substring(userKey.Name.LastIndexOf('\\') + 1);
-                        // Opens the viewer's per-user settings under HKEY_USERS for the profile
-                        // whose folder is the parent of the current user's Documents folder.
-                        RegistryKey registryKey = Registry.Users.OpenSubKey(userId, true).OpenSubKey(@"Software\ZENVIRIO\RayMAGE\Settings");
-                        if (registryKey != null)
+                        using (var userKey = hkProfileList.OpenSubKey(userSid))
                         {
-                            // If several profiles match, the last one found wins; an absent value
-                            // yields an empty string.
-                            path = registryKey.GetValue("appPath", string.Empty).ToString();
+                            var k = userKey.GetValue("ProfileImagePath");
+                            if (k != null && k.ToString() == commonDocs.Parent.FullName)
+                            {
+                                var userId = userKey.Name.Substring(userKey.Name.LastIndexOf('\\') + 1);
+                                // Opens the viewer's per-user settings under HKEY_USERS for the profile
+                                // whose folder is the parent of the current user's Documents folder.
+                                using (RegistryKey userHive = Registry.Users.OpenSubKey(userId, true))
+                                using (RegistryKey registryKey = userHive.OpenSubKey(@"Software\ZENVIRIO\RayMAGE\Settings"))
+                                {
+                                    if (registryKey != null)
+                                    {
+                                        // If several profiles match, the last one found wins; an absent value
+                                        // yields an empty string.
+                                        path = registryKey.GetValue("appPath", string.Empty).ToString();
+                                    }
+                                }
+                            }
                         }
                     }
                 }
@@ -221,7 +227,7 @@ namespace ValneNixZenvirio
             var msg = string.Format("Watcher: {0} {1}", e.FullPath, e.ChangeType);
             LogHelper.LogMessageWithDate($"\n{DateTime.Now} - {msg}\n");
 
-            _files.Add(e.FullPath);
+            lock (_files) _files.Add(e.FullPath);
 
             if (_timer == null)
                 _timer = new Timer(new TimerCallback(ProcessFiles));
@@ -236,8 +242,12 @@ namespace ValneNixZenvirio
             if (_files != null && _files.Count > 0)
             {
                 // all images received so far
-                List<ZenvirioImage> myImageList = _files.Select(x => new ZenvirioImage() { FileName = x }).ToList();
-                _files.Clear();
+                List<ZenvirioImage> myImageList;
+                lock (_files)
+                {
+                    myImageList = _files.Select(x => new ZenvirioImage() { FileName = x }).ToList();
+                    _files.Clear();
+                }
                 // ProcessDcmFile returns null when a file cannot be read, so this list can hold
                 // nulls but still counts every .dcm file.
                 List<ZenvirioImage> dcmImages = myImageList.Where(x => Path.GetExtension(x.FileName)?.Trim().ToLowerInvariant() == DcmExt)
@@ -288,6 +298,7 @@ namespace ValneNixZenvirio
                                     string[] fullName = infoSection["(0010,0010)"].Trim().Trim('"').Split('^'); //Jane^Doe
                                     image.FirstName = fullName[0];
                                     if (fullName.Length > 1 && string.IsNullOrWhiteSpace(image.LastName)) image.LastName = fullName[1];
+                                    image.Sex = infoSection["(0010,0040)"]?.Trim().Trim('"');
 
                                     DateTime dob = DateTime.ParseExact(infoSection["(0010,0030)"].Trim('"'), "yyyyMMdd", null);
                                     image.DateOfBirth = dob.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
@@ -319,24 +330,24 @@ namespace ValneNixZenvirio
                                 int day = DateTime.Now.Day - 1;
                                 if (nameSections.Length > 4) int.TryParse(nameSections[4], out day);
 
-                                // Values are only raised to 1, never lowered, so a month above 12
-                                // or a day past the month's end throws here, uncaught, on the
-                                // timer thread.
+                                // Values are only raised to 1, never lowered; parts that make no
+                                // date, such as a month above 12 or a day past the month's end,
+                                // leave the birth date empty.
                                 if (year < 1) year = 1;
                                 if (month < 1) month = 1;
                                 if (day < 1) day = 1;
 
-                                DateTime birthDay = new DateTime(year, month, day);
+                                DateTime birthDay;
                                 // A birth date from the sidecar is kept, as the file-name date
                                 // only fills an empty one.
-                                if (string.IsNullOrWhiteSpace(image?.DateOfBirth))
+                                if (string.IsNullOrWhiteSpace(image?.DateOfBirth) && DateTime.TryParseExact(
+                                    $"{year:D4}{month:D2}{day:D2}", "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out birthDay))
                                 {
                                     image.DateOfBirth = birthDay.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
                                 }
                             }
-                            // Image files are always sent as "M", whatever the sidecar's
-                            // (0010,0040) says.
-                            image.Sex = "M";
+                            // Image files without a sex in the sidecar's (0010,0040) are sent as "M".
+                            if (string.IsNullOrWhiteSpace(image.Sex)) image.Sex = "M";
                             ZenvirioImageReceived?.Invoke(this, new ZenvirioImageArgs(image));
                         }
                     }
@@ -345,16 +356,16 @@ namespace ValneNixZenvirio
         }
 
         /// <summary>
-        /// The first image's data stands for the whole zip; an entry that is null throws when it is
-        /// read.
+        /// The first readable image's data stands for the whole zip; null entries, the files that
+        /// could not be read, are left out.
         /// </summary>
         public void ProcessImages(List<ZenvirioImage> images)
         {
-            if (images != null && images.Count > 0)
+            if (images != null && images.Any(x => x != null))
             {
                 List<string> filePaths = images.Where(x => x != null).Select(x => x.FileName).Distinct().ToList();
 
-                ZenvirioImage image0 = images[0];
+                ZenvirioImage image0 = images.First(x => x != null);
                 // The zip path replaces image0's file name, and the original files are then
                 // deleted, so each is sent only as part of the zip.
                 image0.FileName = FileService.ZipFiles(filePaths, _myDocsDir);
