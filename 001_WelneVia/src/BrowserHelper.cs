@@ -140,15 +140,15 @@ namespace WelneVia
                     {
                         if (registryKey != null)
                         {
-                            // Quotes are stripped and everything after the last ".exe" is cut off.
-                            // For example, "C:\b\b.exe" -- "%1" becomes C:\b\b.exe. If ".exe" is
-                            // absent, LastIndexOf returns -1 and the substring is the first 3
-                            // characters.
+                            // Quotes are stripped and everything after the last ".exe", in any letter
+                            // case, is cut off. For example, "C:\b\b.EXE" -- "%1" becomes C:\b\b.EXE.
+                            // If ".exe" is absent, LastIndexOf returns -1 and the substring is the
+                            // first 3 characters.
                             result = registryKey.GetValue(null).ToString().Replace("\"", "");
 
-                            if (!result.EndsWith(exeSuffix))
+                            if (!result.EndsWith(exeSuffix, StringComparison.OrdinalIgnoreCase))
                             {
-                                result = result.Substring(0, result.LastIndexOf(exeSuffix, StringComparison.Ordinal) + exeSuffix.Length);
+                                result = result.Substring(0, result.LastIndexOf(exeSuffix, StringComparison.OrdinalIgnoreCase) + exeSuffix.Length);
                             }
 
                             File.AppendAllText(openBrowserLogFile,
@@ -181,11 +181,12 @@ namespace WelneVia
             {
                 RegistryKey registryKey = null;
 
-                RegistryKey usersRegisterKey = GetUsersRegisterKey();
-
-                if (usersRegisterKey != null)
+                using (RegistryKey usersRegisterKey = GetUsersRegisterKey())
                 {
-                    registryKey = usersRegisterKey.OpenSubKey(userChoice);
+                    if (usersRegisterKey != null)
+                    {
+                        registryKey = usersRegisterKey.OpenSubKey(userChoice);
+                    }
                 }
 
                 if (registryKey == null)
@@ -193,16 +194,19 @@ namespace WelneVia
                     registryKey = Registry.CurrentUser.OpenSubKey(userChoice);
                 }
 
-                if (registryKey != null)
+                using (registryKey)
                 {
-                    result = registryKey.GetValue("Progid")?.ToString();
+                    if (registryKey != null)
+                    {
+                        result = registryKey.GetValue("Progid")?.ToString();
 
-                    File.AppendAllText(openBrowserLogFile,
-                        string.Format("ProgId register key: {0} : {1}\n", registryKey, result));
-                }
-                else
-                {
-                    File.AppendAllText(openBrowserLogFile, "ProgId register key not found\n");
+                        File.AppendAllText(openBrowserLogFile,
+                            string.Format("ProgId register key: {0} : {1}\n", registryKey, result));
+                    }
+                    else
+                    {
+                        File.AppendAllText(openBrowserLogFile, "ProgId register key not found\n");
+                    }
                 }
             }
             catch (Exception ex)
@@ -214,9 +218,9 @@ namespace WelneVia
         }
 
         /// <summary>
-        /// Matches ProfileList entries whose ProfileImagePath ends with the user name, and uses
-        /// that subkey's last segment as the HKEY_USERS name. The last match wins, and a suffix
-        /// match can also hit a longer name with the same ending. The subkey is opened writable.
+        /// Matches ProfileList entries whose ProfileImagePath ends with a folder of the user's name,
+        /// and uses that subkey's last segment as the HKEY_USERS name. The last match wins. The
+        /// subkey is opened writable.
         /// </summary>
         private static RegistryKey GetUsersRegisterKey()
         {
@@ -229,20 +233,24 @@ namespace WelneVia
             {
                 // This throws NullReferenceException if ProfileList cannot be opened. The
                 // exception reaches the catch in GetDefaultBrowserProgId.
-                var profileList = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
-
-                foreach (var profileName in profileList.GetSubKeyNames())
+                using (var profileList = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList"))
                 {
-                    var profile = profileList.OpenSubKey(profileName);
-                    var profileImagePath = profile?.GetValue("ProfileImagePath")?.ToString();
-
-
-                    if (profileImagePath != null && profileImagePath.EndsWith(userName))
+                    foreach (var profileName in profileList.GetSubKeyNames())
                     {
-                        var userId = profile.Name.Substring(profile.Name.LastIndexOf('\\') + 1);
+                        using (var profile = profileList.OpenSubKey(profileName))
+                        {
+                            var profileImagePath = profile?.GetValue("ProfileImagePath")?.ToString();
 
 
-                        result = Registry.Users.OpenSubKey(userId, true);
+                            if (profileImagePath != null && profileImagePath.EndsWith("\\" + userName))
+                            {
+                                var userId = profile.Name.Substring(profile.Name.LastIndexOf('\\') + 1);
+
+
+                                result?.Dispose();
+                                result = Registry.Users.OpenSubKey(userId, true);
+                            }
+                        }
                     }
                 }
             }

@@ -139,6 +139,7 @@ namespace WelneVia
             }
             catch (Exception ex)
             {
+                message = ex.Message;
                 LogHelper.LogMessageWithDate(string.Format("CreateNewDoctor error: \n{0}", ex));
             }
             return message;
@@ -282,7 +283,7 @@ namespace WelneVia
                     formData.Add("ext_patient_id", uploadImage.ID);
                 }
                 formData.Add("cephFile", new FileUploader.FileParameter(file_data,
-                    fileName, "image/" + ext));
+                    fileName, "image/" + ext.TrimStart('.')));
 
                 var userAgent = CustomWebClient.DefaultUserAgent;
                 response = FileUploader.MultipartFormDataPost(_apiUrl, userAgent, formData);
