@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -63,12 +61,7 @@ namespace WelneVia
                                         progessBar.Visibility = Visibility.Collapsed;
                                         if (_loginResult)
                                         {
-                                            using (var key = Registry.LocalMachine.OpenSubKey(SettingsHelper.BridgeKeyPath, true))
-                                            {
-                                                key.SetValue("authToken", _model.Token);
-                                                key.SetValue("userEmail", _model.Email);
-                                                key.SetValue("password", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(WelneVia.Extensions.CreateMD5(_model.Password)), null, DataProtectionScope.CurrentUser)));
-                                            }
+                                            SettingsHelper.SetUserData(_model.Token, _model.Email, WelneVia.Extensions.CreateMD5(_model.Password));
                                         }
 
                                         if (brilavoId>-1)
