@@ -102,14 +102,7 @@ namespace WelneVia
 
             if (exceeded)
             {
-                if (this == _instance)
-                {
-                    HideWaiter();
-                }
-                else
-                {
-                    HideWaiterNew();
-                }
+                HideOwnWindow();
             }
         }
 
@@ -118,14 +111,7 @@ namespace WelneVia
             if (e.Key == Key.Escape)
             {
                 // hide waiter
-                if (this == _instance)
-                {
-                    HideWaiter();
-                }
-                else
-                {
-                    HideWaiterNew();
-                }
+                HideOwnWindow();
                 e.Handled = true;
             }
         }
@@ -254,6 +240,22 @@ namespace WelneVia
         }
 
         #region Helpers
+
+        /// <summary>
+        /// Hides the shared waiter through HideWaiter, and closes any other instance through
+        /// HideWaiterNew.
+        /// </summary>
+        private void HideOwnWindow()
+        {
+            if (this == _instance)
+            {
+                HideWaiter();
+            }
+            else
+            {
+                HideWaiterNew();
+            }
+        }
 
         private void ResetLimitDuration(TimeSpan? limitDuration)
         {
